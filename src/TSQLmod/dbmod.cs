@@ -240,9 +240,7 @@ namespace TSQLmod
         /// <param name="CharCode">The acii code as an Integer</param>
         /// <returns></returns>
         public static String Chr ( int CharCode ) {
-            // Only the upper bound is checked; a negative code is cast to byte and wraps, for
-            // example -1 becomes 255.
-            if ( CharCode > 255 )
+            if ( CharCode < 0 || CharCode > 255 )
                 throw new ArgumentOutOfRangeException ( "CharCode", CharCode, "CharCode must be between 0 and 255." );
 
             return Encoding.Default.GetString ( new byte[] { ( byte ) CharCode } );
