@@ -338,9 +338,9 @@ namespace TSQLmod
                         generator.Emit ( OpCodes.Ldarg_0 );
                         generator.Emit ( OpCodes.Ldc_I4, i );
                         generator.Emit ( OpCodes.Callvirt, getValueMethod );
-                        // Unboxes to the column's own CLR type, so the property type must match it
-                        // exactly; an int column into a long property fails at run time.
-                        generator.Emit ( OpCodes.Unbox_Any, dataRecord.GetFieldType ( i ) );
+                        // Unboxes to the property's type, so an int column fills an int? property;
+                        // an int column into a long property still fails at run time.
+                        generator.Emit ( OpCodes.Unbox_Any, propertyInfo.PropertyType );
                         generator.Emit ( OpCodes.Callvirt, propertyInfo.GetSetMethod () );
                         generator.MarkLabel ( endIfLabel );
                     }
