@@ -71,9 +71,6 @@ namespace TSQLmod
             // compile until edited.
             sql.Append ( "else 'UNKNOWN_' + typ.name " );
             sql.Append ( "end " );
-            // Nullable value types get '?', and NullableSign adds another, so a nullable int
-            // column comes out as int??.
-            sql.Append ( "+ CASE WHEN col.is_nullable=1 AND typ.name NOT IN ('binary', 'varbinary', 'image', 'text', 'ntext', 'varchar', 'nvarchar', 'char', 'nchar') THEN '?' ELSE '' END " );
             sql.Append ( "ColumnType, " );
             sql.Append ( "case " );
             sql.Append ( "when col.is_nullable = 1 and typ.name in ('bigint', 'bit', 'date', 'datetime', 'datetime2', 'datetimeoffset', 'decimal', 'float', 'int', 'money', 'numeric', 'real', 'smalldatetime', 'smallint', 'smallmoney', 'time', 'tinyint', 'uniqueidentifier') " );
