@@ -50,13 +50,13 @@ public sealed class TdsServer
 
     private void Serve(TcpClient client)
     {
-        using (client)
-        using (var session = new TsqlSession(databaseFile))
+        try
         {
-            NetworkStream stream = client.GetStream();
-            int packetSize = 4096;
-            try
+            using (client)
+            using (var session = new TsqlSession(databaseFile))
             {
+                NetworkStream stream = client.GetStream();
+                int packetSize = 4096;
                 while (ReadMessage(stream, out byte type, out byte[] data))
                 {
                     var reply = new TdsReply();
@@ -71,7 +71,7 @@ public sealed class TdsServer
                             break;
                         case SqlBatch:
                             int headers = BitConverter.ToInt32(data, 0);
-                            session.Run(Encoding.Unicode.GetString(data, headers, data.Length - headers), new(), reply);
+                            session.Run(Encoding.Unicode.GetString(data, headers, data.Length - headers), new(StringComparer.OrdinalIgnoreCase), reply);
                             break;
                         case Rpc:
                             RunRpc(data, session, reply);
@@ -85,10 +85,10 @@ public sealed class TdsServer
                     reply.Send(stream, packetSize);
                 }
             }
-            catch (Exception)
-            {
-                // The client went away, or sent what isn't served here: the connection ends.
-            }
+        }
+        catch (Exception)
+        {
+            // The client went away, or sent what isn't served here: the connection ends.
         }
     }
 
