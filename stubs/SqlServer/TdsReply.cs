@@ -157,22 +157,21 @@ public sealed class TdsReply
             if (column.Size != 0xFFFF)
             {
                 writer.Write((ushort)(text?.Length ?? 0xFFFF));
+                writer.Write(text ?? Array.Empty<byte>());
+                return;
             }
-            else if (text == null)
+            // PLP: the whole length, then one chunk and the empty chunk that ends them.
+            writer.Write(text == null ? ulong.MaxValue : (ulong)text.Length);
+            if (text == null)
             {
-                writer.Write(ulong.MaxValue);
+                return;
             }
-            else
+            if (text.Length > 0)
             {
-                // PLP: the whole length, one chunk, and the terminating empty chunk.
-                writer.Write((ulong)text.Length);
                 writer.Write(text.Length);
+                writer.Write(text);
             }
-            writer.Write(text ?? Array.Empty<byte>());
-            if (column.Size == 0xFFFF && text != null)
-            {
-                writer.Write(0);
-            }
+            writer.Write(0);
             return;
         }
         if (value == null)
