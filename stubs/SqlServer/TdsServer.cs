@@ -57,8 +57,9 @@ public sealed class TdsServer
             {
                 NetworkStream stream = client.GetStream();
                 int packetSize = 4096;
-                while (ReadMessage(stream, out byte type, out byte[] data))
+                while (true)
                 {
+                    byte[] data = ReadMessage(stream, out byte type);
                     var reply = new TdsReply();
                     switch (type)
                     {
@@ -93,43 +94,20 @@ public sealed class TdsServer
     }
 
     /// <summary>Reads packets until the one marked end of message and joins their payloads.</summary>
-    private static bool ReadMessage(Stream stream, out byte type, out byte[] data)
+    private static byte[] ReadMessage(Stream stream, out byte type)
     {
         var message = new MemoryStream();
         byte[] header = new byte[8];
-        type = 0;
         do
         {
-            if (!ReadExactly(stream, header))
-            {
-                data = Array.Empty<byte>();
-                return false;
-            }
+            stream.ReadExactly(header);
             type = header[0];
             byte[] payload = new byte[(header[2] << 8 | header[3]) - 8];
-            if (!ReadExactly(stream, payload))
-            {
-                data = Array.Empty<byte>();
-                return false;
-            }
+            stream.ReadExactly(payload);
             message.Write(payload);
         }
         while ((header[1] & 0x01) == 0);
-        data = message.ToArray();
-        return true;
-    }
-
-    private static bool ReadExactly(Stream stream, byte[] buffer)
-    {
-        try
-        {
-            stream.ReadExactly(buffer);
-            return true;
-        }
-        catch (EndOfStreamException)
-        {
-            return false;
-        }
+        return message.ToArray();
     }
 
     /// <summary>
