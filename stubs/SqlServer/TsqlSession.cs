@@ -81,9 +81,9 @@ public sealed class TsqlSession : IDisposable
             int equals = statement.FindIndex(token => token.Text == "=");
             variables[statement[1].Text] = equals < 0 ? null : Evaluate(statement.Skip(equals + 1).ToList(), variables);
         }
-        else if (statement[0].Is("set") && assigns)
+        else if ((statement[0].Is("set") || statement[0].Is("select")) && assigns)
         {
-            variables[statement[1].Text] = Evaluate(statement.Skip(3).ToList(), variables);
+            Assign(statement, variables);
         }
         else if (statement[0].Is("set"))
         {
@@ -96,10 +96,6 @@ public sealed class TsqlSession : IDisposable
         else if (statement[0].Is("print"))
         {
             reply.Info(Convert.ToString(Evaluate(statement.Skip(1).ToList(), variables), CultureInfo.InvariantCulture) ?? "");
-        }
-        else if (statement[0].Is("select") && assigns)
-        {
-            SelectAssign(statement, variables);
         }
         else
         {
@@ -115,17 +111,14 @@ public sealed class TsqlSession : IDisposable
     }
 
     /// <summary>
-    /// SELECT @v = expression FROM …: the assignment runs once a row, in the query's order, each row
-    /// seeing the value that the row before left, so the rows are taken one at a time.
+    /// SET @v = expression, or SELECT @v = expression FROM …: the assignment runs once a row, in the
+    /// query's order, each row seeing the value that the row before left, so the rows are taken one
+    /// at a time.
     /// </summary>
-    private void SelectAssign(List<Token> statement, Dictionary<string, object?> variables)
+    private void Assign(List<Token> statement, Dictionary<string, object?> variables)
     {
         int from = statement.FindIndex(3, token => token.Is("from"));
-        if (from < 0)
-        {
-            variables[statement[1].Text] = Evaluate(statement.Skip(3).ToList(), variables);
-            return;
-        }
+        from = from < 0 ? statement.Count : from;
         string sql = "SELECT " + Translate(statement.GetRange(3, from - 3)) + Translate(statement.Skip(from).ToList()) + " LIMIT 1 OFFSET $row";
         for (int row = 0; ; row++)
         {
