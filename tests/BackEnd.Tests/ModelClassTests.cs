@@ -12,7 +12,7 @@ public class ModelClassTests : IClassFixture<StandInServer>
     {
         this.server = server;
         server.Execute("DROP TABLE IF EXISTS Orders");
-        server.Execute("CREATE TABLE Orders (Id int NOT NULL, Shipped datetime NULL, [Customer Name] nvarchar(50))");
+        server.Execute("CREATE TABLE Orders (Id int NOT NULL, Shipped datetime NULL, [Customer Name] nvarchar(50), Weight float NOT NULL, Ratio real NULL, Version timestamp NOT NULL, Code nchar(3) NOT NULL)");
     }
 
     private string Printed(Action print)
@@ -40,6 +40,10 @@ public class ModelClassTests : IClassFixture<StandInServer>
         Assert.Contains("public int Id { get; set; }", code);
         Assert.Contains("public DateTime? Shipped { get; set; }", code);
         Assert.Contains("public string Customer_Name { get; set; }", code);
+        Assert.Contains("public double Weight { get; set; }", code);
+        Assert.Contains("public float? Ratio { get; set; }", code);
+        Assert.Contains("public byte[] Version { get; set; }", code);
+        Assert.Contains("public string Code { get; set; }", code);
     }
 
     [Fact]
@@ -50,6 +54,10 @@ public class ModelClassTests : IClassFixture<StandInServer>
         Assert.Contains("public Orders() {}", code);
         Assert.Contains("private DateTime  m_shipped;", code);
         Assert.Contains("private string  m_customerName;", code);
+        Assert.Contains("private double  m_weight;", code);
+        Assert.Contains("public float Ratio { get { return m_ratio;} set {m_ratio = value;} }", code);
+        Assert.Contains("private byte[]  m_version;", code);
+        Assert.Contains("public string Code { get { return m_code;} set {m_code = value;} }", code);
         Assert.Contains("public string Customer_Name { get { return m_customerName;} set {m_customerName = value;} }", code);
     }
 
