@@ -70,7 +70,7 @@ namespace TSQLmod
             // by the caller.
             SqlCommand myCommand = new SqlCommand ( sql, this.connection );
 
-            SqlDataReader r = myCommand.ExecuteReader ();
+            using SqlDataReader r = myCommand.ExecuteReader ();
 
             // Rows whose column lookup throws, such as an unknown name, are skipped and the next
             // row is tried; only the first readable row is returned.
@@ -103,7 +103,7 @@ namespace TSQLmod
 
             SqlCommand myCommand = new SqlCommand ( sql, this.connection );
 
-            SqlDataReader r = myCommand.ExecuteReader ();
+            using SqlDataReader r = myCommand.ExecuteReader ();
 
             while ( r.Read () ) {
                 System.String result = null;
@@ -127,7 +127,7 @@ namespace TSQLmod
         public List<String> getRowList ( String sql, int column = 0 ) {
             SqlCommand myCommand = new SqlCommand ( sql, this.connection );
 
-            SqlDataReader r = myCommand.ExecuteReader ();
+            using SqlDataReader r = myCommand.ExecuteReader ();
 
             List<String> list = new List<string> ();
 
@@ -150,7 +150,7 @@ namespace TSQLmod
         public List<String> getRowList ( String sql, String column ) {
             SqlCommand myCommand = new SqlCommand ( sql, this.connection );
 
-            SqlDataReader r = myCommand.ExecuteReader ();
+            using SqlDataReader r = myCommand.ExecuteReader ();
 
             List<String> list = new List<string> ();
 
@@ -171,7 +171,7 @@ namespace TSQLmod
         public List<T> getRowList<T> ( String sql, int column = 0 ) {
             SqlCommand myCommand = new SqlCommand ( sql, this.connection );
 
-            SqlDataReader r = myCommand.ExecuteReader ();
+            using SqlDataReader r = myCommand.ExecuteReader ();
 
             List<T> list = new List<T> ();
 
@@ -194,7 +194,7 @@ namespace TSQLmod
         public List<T> getRowList<T> ( String sql, String column ) {
             SqlCommand myCommand = new SqlCommand ( sql, this.connection );
 
-            SqlDataReader r = myCommand.ExecuteReader ();
+            using SqlDataReader r = myCommand.ExecuteReader ();
 
             List<T> list = new List<T> ();
 
@@ -219,7 +219,7 @@ namespace TSQLmod
         public StringBuilder getRowStringBuilder ( String sql, int column, bool asAppendLine = true ) {
             SqlCommand myCommand = new SqlCommand ( sql, this.connection );
 
-            SqlDataReader r = myCommand.ExecuteReader ();
+            using SqlDataReader r = myCommand.ExecuteReader ();
 
             StringBuilder list = new StringBuilder ();
 
@@ -241,7 +241,7 @@ namespace TSQLmod
         public StringBuilder getRowStringBuilder ( String sql, String column, bool asAppendLine = true ) {
             SqlCommand myCommand = new SqlCommand ( sql, this.connection );
 
-            SqlDataReader r = myCommand.ExecuteReader ();
+            using SqlDataReader r = myCommand.ExecuteReader ();
 
             StringBuilder list = new StringBuilder ();
 

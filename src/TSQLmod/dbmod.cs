@@ -206,9 +206,7 @@ namespace TSQLmod
             sql.Append ( "from sys.columns col " );
             sql.Append ( "join sys.types typ on " );
             sql.Append ( "col.system_type_id = typ.system_type_id AND col.user_type_id = typ.user_type_id " );
-            // The property pass finds the table by name in sysobjects, while the field pass uses
-            // object_id(), so schema-qualified names can match in one pass and not the other.
-            sql.Append ( "where object_id = (Select id from sysobjects where name = @TableName) " );
+            sql.Append ( "where object_id = object_id(@TableName) " );
             sql.Append ( ") t " );
             sql.Append ( "order by column_id " );
             sql.Append ( " " );
