@@ -272,10 +272,7 @@ namespace TSQLmod
 
             SqlCommand myCommand = new SqlCommand ( sql, this.connection );
 
-            SqlDataReader r = myCommand.ExecuteReader ();
-
-
-            using ( SqlDataReader dataReader = r ) {
+            using ( SqlDataReader dataReader = myCommand.ExecuteReader () ) {
                 // The loader is built from the reader's column list, so the IL is produced again
                 // on every call.
                 var builder = DynamicBuilder<T>.CreateBuilder ( dataReader );
@@ -284,7 +281,7 @@ namespace TSQLmod
                     list.Add ( builder.Build ( dataReader ) );
                 }
 
-                r.Close ();
+                dataReader.Close ();
             }
 
             return list;
